@@ -1,0 +1,23 @@
+/*
+ * Turns page detections into a scan result: more than 128 items or any text over 4096 characters
+ * gives TooLarge, none gives NoCode, otherwise Success.
+ */
+using BellaVik.Core;
+
+namespace BellaVik.App.Scanning;
+
+internal static class DetectionMapper {
+    public static ScanResult ToResult(IReadOnlyList<PageDetection> detections)
+    {
+        if (detections.Count > 128
+            || detections.Any(item => item.Detection.Text.Length > 4096))
+        {
+            return LocalFile.Fail(ScanErrorCode.TooLarge);
+        }
+        if (detections.Count == 0)
+        {
+            return new(ScanStatus.NoCode, Array.Empty<PageDetection>(), ScanErrorCode.None);
+        }
+        return new(ScanStatus.Success, detections, ScanErrorCode.None);
+    }
+}
