@@ -473,7 +473,7 @@ public sealed class ScanSession
             if (hits.Count is 1)
             {
                 var plan = QrClassifier.Classify(hits[0].RawText);
-                if (plan.Confirmation is ActionConfirmation.Open &&
+                if (plan.Confirmation is ActionConfirmation.None &&
                     plan.BlockReason is ActionBlockReason.None)
                 {
                     reservedDirectId = hits[0].Id;

@@ -131,12 +131,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Reports Canceled with no error for every plan and performs nothing.
+    /// Reports Cancelled with no error for every plan and performs nothing.
     /// </summary>
     private sealed class InertExecutor : IActionExecutor
     {
         public Task<ActionResult> ExecuteAsync(ActionPlan plan, CancellationToken token) =>
-            Task.FromResult(new ActionResult(ActionStatus.Canceled, ActionErrorCode.None));
+            Task.FromResult(new ActionResult(ActionStatus.Cancelled, ActionErrorCode.None));
     }
 
     /// <summary>
@@ -394,22 +394,22 @@ public partial class MainWindow : Window
             var result = await scanner.ScanAsync(dialog.FileName, progress, token);
             // The result belongs to an outdated source.
             if (closing || gen != session.Generation) return;
-            // Cancellation is checked before NoCode and Failed, so a cancelled scan is always
+            // Cancellation is checked before Empty and Failed, so a cancelled scan is always
             // reported as cancelled.
-            if (token.IsCancellationRequested || result.Status == ScanStatus.Canceled)
+            if (token.IsCancellationRequested || result.Status == ScanStatus.Cancelled)
             { Status("Scan abgebrochen."); ShowPlaceholder("Scan abgebrochen."); return; }
-            if (result.Status == ScanStatus.NoCode) { Status("Kein QR-Code gefunden."); ShowPlaceholder("Kein QR-Code gefunden."); return; }
+            if (result.Status == ScanStatus.Empty) { Status("Kein QR-Code gefunden."); ShowPlaceholder("Kein QR-Code gefunden."); return; }
             if (result.Status == ScanStatus.Failed)
             {
                 // Unlisted error codes fall back to the generic read-failure text.
                 string message = result.ErrorCode switch
                 {
-                    ScanErrorCode.PermissionDenied => "Kein Lesezugriff auf diese Datei.",
-                    ScanErrorCode.NotLocal => "Bitte wähle eine lokale Datei.",
-                    ScanErrorCode.BadSignature or ScanErrorCode.BadPdf => "Das Dateiformat wird nicht unterstützt oder passt nicht zur Endung.",
-                    ScanErrorCode.Protected => "Die PDF ist passwortgeschützt und kann nicht gelesen werden.",
-                    ScanErrorCode.TooLarge => "Datei, Seitenzahl oder QR-Inhalt überschreitet das Scanlimit. Die Hilfe nennt die Grenzen.",
-                    ScanErrorCode.Empty => "Die Datei ist leer.",
+                    ScanErrorCode.AccessDenied => "Kein Lesezugriff auf diese Datei.",
+                    ScanErrorCode.PathNotLocal => "Bitte wähle eine lokale Datei.",
+                    ScanErrorCode.InvalidSignature or ScanErrorCode.UnsupportedFormat => "Das Dateiformat wird nicht unterstützt oder passt nicht zur Endung.",
+                    ScanErrorCode.ProtectedPdf => "Die PDF ist passwortgeschützt und kann nicht gelesen werden.",
+                    ScanErrorCode.LimitExceeded => "Datei, Seitenzahl oder QR-Inhalt überschreitet das Scanlimit. Die Hilfe nennt die Grenzen.",
+                    ScanErrorCode.EmptyFile => "Die Datei ist leer.",
                     _ => "Die Datei konnte nicht gelesen werden. Prüfe, ob sie beschädigt oder gesperrt ist."
                 };
                 Status(message); ShowPlaceholder("Scan nicht möglich."); return;
@@ -451,16 +451,16 @@ public partial class MainWindow : Window
         HitList.ItemsSource = items; HitList.SelectedIndex = items.Length == 1 ? 0 : -1;
         ResultsHint.Text = items.Length == 1 ? "Ein QR-Code erkannt." : $"{items.Length} QR-Codes erkannt. Wähle einen Treffer aus.";
         Status(ResultsHint.Text); Controls();
-        // Only a single hit that is neither Retained nor blocked is considered for an automatic
-        // run.
-        if (items.Length == 1 && items[0].Plan.Kind != ActionKind.Retained && items[0].Plan.BlockReason == ActionBlockReason.None)
+        // Only a single hit that is not of kind Blocked and has no block reason is considered for an
+        // automatic run.
+        if (items.Length == 1 && items[0].Plan.Kind != ActionKind.Blocked && items[0].Plan.BlockReason == ActionBlockReason.None)
         {
             var plan = items[0].Plan;
             // direct means the session reserved this hit's Id for running without a button press.
             bool direct = session.ReservedDirectId == items[0].Id;
             // Runs when the plan has any confirmation step, or when it is reserved as direct and
-            // is text with TextRisk.None; other single hits wait for the action button.
-            if (plan.Confirmation != ActionConfirmation.None || (direct && plan.Data is TextActionData { Risk: TextRisk.None }))
+            // is text with TextRisk.Plain; other single hits wait for the action button.
+            if (plan.Confirmation != ActionConfirmation.None || (direct && plan.Data is TextActionData { Risk: TextRisk.Plain }))
                 await RunActionAsync(items[0], direct);
         }
         else if (items.Length == 1) Status(items[0].Plan.SafePreview);
@@ -504,23 +504,23 @@ public partial class MainWindow : Window
             // The result is shown only while source and selection are unchanged; otherwise it
             // would describe a hit no longer on screen.
             if (closing || session.Generation != generation || (HitList.SelectedItem as HitItem)?.Id != item.Id) return;
-            bool copied = item.Plan.Kind == ActionKind.Clipboard;
-            // The status decides first, then the error code; the StorageBusy and Exists texts also
+            bool copied = item.Plan.Kind == ActionKind.Text;
+            // The status decides first, then the error code; the AccessDenied and Conflict texts also
             // depend on whether the plan copies to the clipboard or joins Wi-Fi.
             var text = result.Status switch
             {
                 ActionStatus.Succeeded => copied ? "Text kopiert. Mit Strg+V kannst du ihn einfügen."
-                    : item.Plan.Kind == ActionKind.WifiJoin ? "WLAN-Verbindung bestätigt."
-                    : item.Plan.Kind is ActionKind.File or ActionKind.Appointment ? "Datei gespeichert." : "Zielanwendung geöffnet.",
-                ActionStatus.Canceled => "Aktion abgebrochen.",
+                    : item.Plan.Kind == ActionKind.Wifi ? "WLAN-Verbindung bestätigt."
+                    : item.Plan.Kind is ActionKind.Contact or ActionKind.Calendar ? "Datei gespeichert." : "Zielanwendung geöffnet.",
+                ActionStatus.Cancelled => "Aktion abgebrochen.",
                 ActionStatus.Blocked => "Diese Aktion ist gesperrt.",
-                _ when result.ErrorCode == ActionErrorCode.Unavailable => "Die passende Anwendung ist nicht verfügbar.",
-                _ when result.ErrorCode == ActionErrorCode.StorageBusy && copied => "Zwischenablage belegt. Versuche es noch einmal.",
-                _ when result.ErrorCode == ActionErrorCode.StorageBusy => "Windows hat den Zugriff verweigert.",
-                _ when result.ErrorCode == ActionErrorCode.VerifyFailed => "Verbindung nicht bestätigt. Ein späterer Netzwechsel ist möglich; prüfe die Windows-WLAN-Einstellungen.",
-                _ when result.ErrorCode == ActionErrorCode.Exists && item.Plan.Kind == ActionKind.WifiJoin => "Das WLAN-Profil ist bereits vorhanden. Verwende die WLAN-Einstellungen von Windows.",
-                _ when result.ErrorCode == ActionErrorCode.Exists => "Die Zieldatei existiert bereits. Wähle einen anderen Namen.",
-                _ when item.Plan.Kind == ActionKind.WifiJoin => "Verbindung fehlgeschlagen. Prüfe gespeicherte Profile in den Windows-WLAN-Einstellungen.",
+                _ when result.ErrorCode == ActionErrorCode.HandlerUnavailable => "Die passende Anwendung ist nicht verfügbar.",
+                _ when result.ErrorCode == ActionErrorCode.AccessDenied && copied => "Zwischenablage belegt. Versuche es noch einmal.",
+                _ when result.ErrorCode == ActionErrorCode.AccessDenied => "Windows hat den Zugriff verweigert.",
+                _ when result.ErrorCode == ActionErrorCode.Timeout => "Verbindung nicht bestätigt. Ein späterer Netzwechsel ist möglich; prüfe die Windows-WLAN-Einstellungen.",
+                _ when result.ErrorCode == ActionErrorCode.Conflict && item.Plan.Kind == ActionKind.Wifi => "Das WLAN-Profil ist bereits vorhanden. Verwende die WLAN-Einstellungen von Windows.",
+                _ when result.ErrorCode == ActionErrorCode.Conflict => "Die Zieldatei existiert bereits. Wähle einen anderen Namen.",
+                _ when item.Plan.Kind == ActionKind.Wifi => "Verbindung fehlgeschlagen. Prüfe gespeicherte Profile in den Windows-WLAN-Einstellungen.",
                 _ => "Aktion nicht abgeschlossen. Du kannst sie erneut versuchen."
             };
             Status(text);
@@ -590,9 +590,9 @@ public partial class MainWindow : Window
         CancelScanButton.Visibility = busyFile ? Visibility.Visible : Visibility.Collapsed;
         CancelScanButton.IsEnabled = busyFile && sourceCts is { IsCancellationRequested: false };
         HitList.IsEnabled = workIdle;
-        // The action button needs a selected hit that is neither Retained nor blocked.
+        // The action button needs a selected hit that is not of kind Blocked and has no block reason.
         ActionButton.IsEnabled = workIdle && HitList.SelectedItem is HitItem item &&
-            item.Plan.Kind != ActionKind.Retained && item.Plan.BlockReason == ActionBlockReason.None;
+            item.Plan.Kind != ActionKind.Blocked && item.Plan.BlockReason == ActionBlockReason.None;
     }
 
     /// <summary>

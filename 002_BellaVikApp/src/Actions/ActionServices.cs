@@ -32,7 +32,7 @@ internal static class AtomicFileExport
         // a file created in between.
         if (File.Exists(fullPath))
         {
-            return new(ActionStatus.Failed, ActionErrorCode.DestinationExists);
+            return new(ActionStatus.Failed, ActionErrorCode.Conflict);
         }
         string? directory = Path.GetDirectoryName(fullPath);
         if (string.IsNullOrEmpty(directory))
@@ -57,10 +57,10 @@ internal static class AtomicFileExport
         {
             TryDeleteOwnTemp(temp);
             // An IOException while the target now exists means another file took the name first,
-            // so it is reported as DestinationExists.
+            // so it is reported as Conflict.
             return File.Exists(fullPath)
-                ? new(ActionStatus.Failed, ActionErrorCode.DestinationExists)
-                : new(ActionStatus.Failed, ActionErrorCode.ExportFailed);
+                ? new(ActionStatus.Failed, ActionErrorCode.Conflict)
+                : new(ActionStatus.Failed, ActionErrorCode.TransferFailed);
         }
         catch (UnauthorizedAccessException)
         {
@@ -95,7 +95,7 @@ public sealed class CalendarExporter(Func<string, string, string?> choosePath)
         // being written.
         if (!path.EndsWith(".ics", StringComparison.OrdinalIgnoreCase))
         {
-            return new(ActionStatus.Failed, ActionErrorCode.ExportFailed);
+            return new(ActionStatus.Failed, ActionErrorCode.TransferFailed);
         }
         return AtomicFileExport.WriteNewFile(path, VcardWriter.Calendar(data));
     }
@@ -105,6 +105,34 @@ public sealed class ChromeLauncher(
     Func<string, string[], bool>? startProcess = null,
     Func<string?>? locate = null)
 {
+    public ActionResult Open(Uri uri)
+    {
+        ArgumentNullException.ThrowIfNull(uri);
+        // Only http and https reach the browser; every other scheme is Blocked, as in
+        // ProtocolLauncher.
+        if (uri.Scheme is not ("http" or "https"))
+        {
+            return new(ActionStatus.Blocked);
+        }
+        string? browser = (locate ?? LocateInstalledChrome)();
+        if (browser is null)
+        {
+            return new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
+        }
+        try
+        {
+            // The address goes on as the single argument; a false result maps to
+            // HandlerUnavailable.
+            return (startProcess ?? Start)(browser, [uri.AbsoluteUri])
+                ? new(ActionStatus.Succeeded)
+                : new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
+        }
+    }
+
     /// <summary>
     /// Checks the program-files folder, the 32-bit program-files folder and per-user local app data
     /// in that order, and returns the first existing browser executable or null.
@@ -163,7 +191,7 @@ public sealed class ContactExporter(Func<string, string, string?> choosePath)
         }
         if (!path.EndsWith(".vcf", StringComparison.OrdinalIgnoreCase))
         {
-            return new(ActionStatus.Failed, ActionErrorCode.ExportFailed);
+            return new(ActionStatus.Failed, ActionErrorCode.TransferFailed);
         }
         return AtomicFileExport.WriteNewFile(path, VcardWriter.Contact(data));
     }
@@ -175,22 +203,22 @@ public sealed class ProtocolLauncher(Func<Uri, bool>? start = null)
     {
         ArgumentNullException.ThrowIfNull(uri);
         // Only mailto, sms and tel URIs are passed on; every other scheme, http included, is
-        // Unsupported.
+        // Blocked.
         if (uri.Scheme is not ("mailto" or "sms" or "tel"))
         {
-            return new(ActionStatus.Unsupported);
+            return new(ActionStatus.Blocked);
         }
         try
         {
             // An injected start delegate replaces the shell launch when given; a false result maps
-            // to LaunchFailed.
+            // to HandlerUnavailable.
             return (start ?? Start)(uri)
                 ? new(ActionStatus.Succeeded)
-                : new(ActionStatus.Failed, ActionErrorCode.LaunchFailed);
+                : new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
         }
         catch (System.ComponentModel.Win32Exception)
         {
-            return new(ActionStatus.Failed, ActionErrorCode.LaunchFailed);
+            return new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
         }
     }
 
@@ -253,21 +281,21 @@ public sealed class UserDecision(Window owner) : IUserDecision
         token.ThrowIfCancellationRequested();
         string title = plan.Kind switch
         {
-            ActionKind.OpenUrl => "Adresse öffnen",
-            ActionKind.ConnectWifi => "WLAN verbinden",
-            ActionKind.PrepareEmail => "E-Mail vorbereiten",
-            ActionKind.PrepareSms => "SMS vorbereiten",
-            ActionKind.CallPhone => "Telefon-App öffnen",
-            ActionKind.OpenMap => "Karte öffnen",
-            ActionKind.CopyText => "Text kopieren",
+            ActionKind.Web => "Adresse öffnen",
+            ActionKind.Wifi => "WLAN verbinden",
+            ActionKind.Mail => "E-Mail vorbereiten",
+            ActionKind.Sms => "SMS vorbereiten",
+            ActionKind.Phone => "Telefon-App öffnen",
+            ActionKind.Location => "Karte öffnen",
+            ActionKind.Text => "Text kopieren",
             _ => "Bestätigen"
         };
         string body = plan.Kind switch
         {
-            ActionKind.OpenUrl => "Diese Adresse in Google Chrome öffnen? Der Browser erhält den vollständigen Link.\n\n" + plan.SafePreview,
-            ActionKind.CallPhone => "Die Nummer wird an die Telefon-App übergeben. Ein Anruf kann folgen.\n\n" + plan.SafePreview,
-            ActionKind.OpenMap => "Die Koordinaten werden an Google Maps übermittelt.\n\n" + plan.SafePreview,
-            ActionKind.ConnectWifi when plan.Data is WifiActionData wifi =>
+            ActionKind.Web => "Diese Adresse in Google Chrome öffnen? Der Browser erhält den vollständigen Link.\n\n" + plan.SafePreview,
+            ActionKind.Phone => "Die Nummer wird an die Telefon-App übergeben. Ein Anruf kann folgen.\n\n" + plan.SafePreview,
+            ActionKind.Location => "Die Koordinaten werden an Google Maps übermittelt.\n\n" + plan.SafePreview,
+            ActionKind.Wifi when plan.Data is WifiActionData wifi =>
                 $"Adapter: Standard\nSSID: {wifi.Ssid}\nSchutz: {wifi.Security}\nEin persönliches, manuelles Profil wird neu angelegt und bleibt auch bei einem Verbindungsfehler erhalten. Ein Netzwechsel ist möglich.\nKennwort: verborgen",
             _ => plan.SafePreview
         };

@@ -27,12 +27,12 @@ public sealed class WifiConnector
     public ActionResult Connect(WifiActionData data)
     {
         // This OS-level check runs before any native handle is opened.
-        if (data.Security == WifiSecurity.Wpa3Sae && !client.SupportsSae) return new(ActionStatus.Failed, ActionErrorCode.SaeUnsupported);
+        if (data.Security == WifiSecurity.Wpa3Sae && !client.SupportsSae) return new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
         using var session = client.Open();
         var adapter = session.PrimaryAdapter();
-        // A missing adapter ends with SaeUnsupported. So does an adapter without SAE support when
+        // A missing adapter ends with HandlerUnavailable. So does an adapter without SAE support when
         // the network is WPA3.
-        if (adapter is null || (data.Security == WifiSecurity.Wpa3Sae && !session.AdapterSupportsSae(adapter.Value))) return new(ActionStatus.Failed, ActionErrorCode.SaeUnsupported);
+        if (adapter is null || (data.Security == WifiSecurity.Wpa3Sae && !session.AdapterSupportsSae(adapter.Value))) return new(ActionStatus.Failed, ActionErrorCode.HandlerUnavailable);
         // Registering before the profile is set and the connection started means a completion
         // notification that arrives quickly is still caught.
         var wait = session.Register(adapter.Value, data.Ssid);
@@ -43,11 +43,11 @@ public sealed class WifiConnector
             var xml = BuildProfile(data);
             var setError = session.SetProfile(adapter.Value, xml);
             if (setError != ActionErrorCode.None) return new(ActionStatus.Failed, setError);
-            if (!session.Connect(adapter.Value, data.Ssid)) return new(ActionStatus.Failed, ActionErrorCode.ConnectionFailed);
+            if (!session.Connect(adapter.Value, data.Ssid)) return new(ActionStatus.Failed, ActionErrorCode.TransferFailed);
             // Blocks the calling thread for up to 30 seconds. Anything other than a reported
-            // Success or Failed, including no matching notification at all, becomes a Timeout
-            // result.
-            return wait.Wait(TimeSpan.FromSeconds(30)) switch { WlanWaitResult.Success => new(ActionStatus.Success, ActionErrorCode.None), WlanWaitResult.Failed => new(ActionStatus.Failed, ActionErrorCode.ConnectionFailed), _ => new(ActionStatus.Timeout, ActionErrorCode.Timeout) };
+            // Success or Failed, including no matching notification at all, becomes a Failed
+            // result with the Timeout code.
+            return wait.Wait(TimeSpan.FromSeconds(30)) switch { WlanWaitResult.Success => new(ActionStatus.Succeeded, ActionErrorCode.None), WlanWaitResult.Failed => new(ActionStatus.Failed, ActionErrorCode.TransferFailed), _ => new(ActionStatus.Failed, ActionErrorCode.Timeout) };
         }
         finally { if (wait is IDisposable d) d.Dispose(); }
     }
@@ -191,11 +191,11 @@ internal sealed class NativeWlanSession : IWlanSession
     public ActionErrorCode SetProfile(Guid adapter, string xml)
     {
         // Writes a per-user profile with overwrite off, so an existing profile with the same name
-        // returns 183 and becomes ProfileExists instead of being replaced. A result of 5 maps to
-        // AccessDenied, and any other non-zero code maps to ConnectionFailed.
+        // returns 183 and becomes Conflict instead of being replaced. A result of 5 maps to
+        // AccessDenied, and any other non-zero code maps to TransferFailed.
         const uint userProfile = 0x00000002;
         var result = WlanSetProfile(handle, adapter, userProfile, xml, null, false, 0, out _);
-        return result switch { 0 => ActionErrorCode.None, 183 => ActionErrorCode.ProfileExists, 5 => ActionErrorCode.AccessDenied, _ => ActionErrorCode.ConnectionFailed };
+        return result switch { 0 => ActionErrorCode.None, 183 => ActionErrorCode.Conflict, 5 => ActionErrorCode.AccessDenied, _ => ActionErrorCode.TransferFailed };
     }
     /// <summary>
     /// The profile name passed here is the SSID, matching the name element BuildProfile wrote. A

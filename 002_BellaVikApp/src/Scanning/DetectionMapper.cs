@@ -1,6 +1,6 @@
 /*
  * Turns page detections into a scan result: more than 128 items or any text over 4096 characters
- * gives TooLarge, none gives NoCode, otherwise Success.
+ * gives LimitExceeded, none gives Empty, otherwise Found.
  */
 using BellaVik.Core;
 
@@ -12,12 +12,12 @@ internal static class DetectionMapper {
         if (detections.Count > 128
             || detections.Any(item => item.Detection.Text.Length > 4096))
         {
-            return LocalFile.Fail(ScanErrorCode.TooLarge);
+            return LocalFile.Fail(ScanErrorCode.LimitExceeded);
         }
         if (detections.Count == 0)
         {
-            return new(ScanStatus.NoCode, Array.Empty<PageDetection>(), ScanErrorCode.None);
+            return new(ScanStatus.Empty, Array.Empty<PageDetection>(), ScanErrorCode.None);
         }
-        return new(ScanStatus.Success, detections, ScanErrorCode.None);
+        return new(ScanStatus.Found, detections, ScanErrorCode.None);
     }
 }

@@ -3,8 +3,8 @@
  * throwing. The file is opened through LocalFile.TryOpen with the accepted signatures and copied
  * to a random-access stream. The Windows imaging codec decodes it into a BGRA frame at the size
  * from FitToWorkLimit, and the frame goes to the IQrDecoder, with every hit tagged as page 1.
- * Failures are sorted by stage: codec errors give InvalidFile, decoder errors DecodeFailed, limit
- * or overflow errors TooLarge, cancellation Cancelled, and anything else Unreadable.
+ * Failures are sorted by stage: codec errors give DamagedFile, decoder errors DecodeFailed, limit
+ * or overflow errors LimitExceeded, cancellation Cancelled, and anything else ReadFailed.
  * OutOfMemoryException is never caught.
  */
 using BellaVik.Core;
@@ -70,7 +70,7 @@ public sealed class ImageScanner(IQrDecoder decoder) : IFileScanner
                         and not OutOfMemoryException
                         and not OverflowException)
                     {
-                        return LocalFile.Fail(ScanErrorCode.InvalidFile);
+                        return LocalFile.Fail(ScanErrorCode.DamagedFile);
                     }
                     token.ThrowIfCancellationRequested();
                     IReadOnlyList<Detection> detections;
@@ -95,11 +95,11 @@ public sealed class ImageScanner(IQrDecoder decoder) : IFileScanner
         }
         catch (Exception exception) when (exception is ScanLimitException or OverflowException)
         {
-            return LocalFile.Fail(ScanErrorCode.TooLarge);
+            return LocalFile.Fail(ScanErrorCode.LimitExceeded);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return LocalFile.Fail(ScanErrorCode.Unreadable);
+            return LocalFile.Fail(ScanErrorCode.ReadFailed);
         }
     }
 }

@@ -16,8 +16,8 @@ namespace BellaVik.App.Scanning;
 public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
 {
     /// <summary>
-    /// Exceptions whose HResult equals either constant are reported as a Password error instead of
-    /// InvalidFile.
+    /// Exceptions whose HResult equals either constant are reported as a ProtectedPdf error instead of
+    /// DamagedFile.
     /// </summary>
     private const int WrongPassword = unchecked((int)0x80070056);
     private const int InvalidPassword = unchecked((int)0x8007052B);
@@ -52,14 +52,14 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
                     token.ThrowIfCancellationRequested();
                     if (document.IsPasswordProtected)
                     {
-                        return LocalFile.Fail(ScanErrorCode.Password);
+                        return LocalFile.Fail(ScanErrorCode.ProtectedPdf);
                     }
                     var pageCount = document.PageCount;
                     // Checked before any page is rendered, so a 101-page file fails at once
                     // without a progress report.
                     if (pageCount > 100)
                     {
-                        return LocalFile.Fail(ScanErrorCode.TooLarge);
+                        return LocalFile.Fail(ScanErrorCode.LimitExceeded);
                     }
                     var detections = new List<PageDetection>();
                     for (uint index = 0; index < pageCount; index++)
@@ -91,7 +91,7 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
                             if (pageResults.Count > 128 - detections.Count
                                 || pageResults.Any(item => item.Text.Length > 4096))
                             {
-                                return LocalFile.Fail(ScanErrorCode.TooLarge);
+                                return LocalFile.Fail(ScanErrorCode.LimitExceeded);
                             }
                             detections.AddRange(pageResults.Select(hit => new PageDetection(pageNumber, hit)));
                         }
@@ -101,14 +101,14 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
                 }
                 catch (Exception exception) when (exception.HResult is WrongPassword or InvalidPassword)
                 {
-                    return LocalFile.Fail(ScanErrorCode.Password);
+                    return LocalFile.Fail(ScanErrorCode.ProtectedPdf);
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException
                     and not ScanLimitException
                     and not OverflowException
                     and not OutOfMemoryException)
                 {
-                    return LocalFile.Fail(ScanErrorCode.InvalidFile);
+                    return LocalFile.Fail(ScanErrorCode.DamagedFile);
                 }
             }
         }
@@ -118,18 +118,18 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
         }
         catch (Exception exception) when (exception is ScanLimitException or OverflowException)
         {
-            return LocalFile.Fail(ScanErrorCode.TooLarge);
+            return LocalFile.Fail(ScanErrorCode.LimitExceeded);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return LocalFile.Fail(ScanErrorCode.Unreadable);
+            return LocalFile.Fail(ScanErrorCode.ReadFailed);
         }
     }
 
     /// <summary>
     /// Renders the page at the size FitToWorkLimit picks from its page size with factor 2, then
     /// decodes the rendered bytes back into a bitmap. The decoded dimensions go through checked
-    /// casts, so an over-large value throws OverflowException, which ScanAsync reports as TooLarge.
+    /// casts, so an over-large value throws OverflowException, which ScanAsync reports as LimitExceeded.
     /// </summary>
     private static async Task<PixelFrame> RenderPageAsync(
         PdfPage page,
