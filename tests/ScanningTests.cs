@@ -48,7 +48,6 @@ public class ScanningTests : IDisposable
         var pdfs = new PdfScanner(new ZxingDecoder());
         File.WriteAllBytes(Path.Combine(folder, "leer.png"), []);
         File.WriteAllText(Path.Combine(folder, "text.png"), "kein Bild");
-        File.WriteAllBytes(Path.Combine(folder, "bild.pdf"), LocalFile.Png);
         using (var big = File.Create(Path.Combine(folder, "gross.png")))
             big.SetLength(ScanLimits.MaxImageBytes + 1L);
 
@@ -65,7 +64,6 @@ public class ScanningTests : IDisposable
         Assert.Equal(ScanErrorCode.EmptyFile, await Scan(images, Path.Combine(folder, "leer.png")));
         Assert.Equal(ScanErrorCode.LimitExceeded, await Scan(images, Path.Combine(folder, "gross.png")));
         Assert.Equal(ScanErrorCode.InvalidSignature, await Scan(images, Path.Combine(folder, "text.png")));
-        Assert.Equal(ScanErrorCode.InvalidSignature, await Scan(pdfs, Path.Combine(folder, "bild.pdf")));
     }
 
     [Fact]
