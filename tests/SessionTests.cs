@@ -87,5 +87,21 @@ public class SessionTests
         Assert.Empty(harness.Launched);
     }
 
+    [Fact]
+    public async Task SecondManualStartWhileTheFirstAwaitsConfirmationIsRefused()
+    {
+        var answer = new TaskCompletionSource<bool>();
+        var harness = new Harness { Confirm = (_, _) => answer.Task };
+        var hit = harness.Commit((1, "tel:+49301234")).Single();
+
+        var first = harness.Session.ExecuteAsync(hit.Id, false, CancellationToken.None);
+        var second = harness.Session.ExecuteAsync(hit.Id, false, CancellationToken.None);
+        answer.SetResult(true);
+
+        Assert.Equal(ActionStatus.Cancelled, (await second).Status);
+        Assert.Equal(ActionStatus.Succeeded, (await first).Status);
+        Assert.Single(harness.Launched);
+    }
+
     private static PageDetection Page(int page, string text) => new(page, new Detection(text, [new ScanPoint(0, 0)]));
 }

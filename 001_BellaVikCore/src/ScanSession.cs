@@ -585,8 +585,8 @@ public sealed class ScanSession
     /// <summary>
     /// Must be called with the lock held. It refuses closed or cancelled sessions, unknown ids and
     /// Blocked plans. An automatic start also needs the unconsumed reservation for exactly this
-    /// hit, while a manual start only needs no execution Running or Consumed. On success it selects
-    /// the hit and marks the phase Reserved.
+    /// hit, while a manual start needs the phase Free or still holding the direct reservation. On
+    /// success it selects the hit, takes the direct reservation and marks the phase Reserved.
     /// </summary>
     private bool TryBeginExecution(
         Guid hitId,
@@ -622,13 +622,15 @@ public sealed class ScanSession
                 return false;
             }
         }
-        else if (phase is ExecutionPhase.Running or ExecutionPhase.Consumed)
+        else if (phase is ExecutionPhase.Running or ExecutionPhase.Consumed ||
+                 (phase is ExecutionPhase.Reserved && reservedDirectId is null))
         {
             return false;
         }
 
         hit = candidate;
         selectedId = hitId;
+        reservedDirectId = null;
         phase = ExecutionPhase.Reserved;
         return true;
     }

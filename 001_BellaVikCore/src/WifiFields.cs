@@ -75,6 +75,7 @@ internal static class WifiFields
             {
                 if (current.Length is 0 && reading.Length is 0)
                 {
+                    readingValue = false;
                     continue;
                 }
 
