@@ -437,8 +437,8 @@ public sealed class ScanSession
 
             // The limits are checked before hits.Clear, so an oversized batch throws and leaves
             // the previous hits in place.
-            if (detections.Count > 128 ||
-                detections.Any(static item => item.Detection.Text.Length > 4096))
+            if (detections.Count > ScanLimits.MaxHits ||
+                detections.Any(static item => item.Detection.Text.Length > ScanLimits.MaxTextUtf16))
             {
                 throw new InvalidOperationException("Die Scan-Grenze wurde überschritten.");
             }

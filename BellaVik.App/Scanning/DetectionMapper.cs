@@ -9,8 +9,8 @@ namespace BellaVik.App.Scanning;
 internal static class DetectionMapper {
     public static ScanResult ToResult(IReadOnlyList<PageDetection> detections)
     {
-        if (detections.Count > 128
-            || detections.Any(item => item.Detection.Text.Length > 4096))
+        if (detections.Count > ScanLimits.MaxHits
+            || detections.Any(item => item.Detection.Text.Length > ScanLimits.MaxTextUtf16))
         {
             return LocalFile.Fail(ScanErrorCode.LimitExceeded);
         }

@@ -26,7 +26,7 @@ public sealed class ImageScanner(IQrDecoder decoder) : IFileScanner
             return LocalFile.Cancelled();
         }
         var failure = LocalFile.TryOpen(
-            path, 33554432, [LocalFile.Png, LocalFile.Jpeg, LocalFile.Bmp], out var stream);
+            path, ScanLimits.MaxImageBytes, [LocalFile.Png, LocalFile.Jpeg, LocalFile.Bmp], out var stream);
         if (failure is not null)
         {
             return failure;

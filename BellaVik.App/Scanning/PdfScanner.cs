@@ -32,7 +32,7 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
         }
         var failure = LocalFile.TryOpen(
             path,
-            67108864,
+            ScanLimits.MaxPdfBytes,
             [LocalFile.Pdf], out var stream);
         if (failure is not null)
         {
@@ -57,7 +57,7 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
                     var pageCount = document.PageCount;
                     // Checked before any page is rendered, so a 101-page file fails at once
                     // without a progress report.
-                    if (pageCount > 100)
+                    if (pageCount > ScanLimits.MaxPdfPages)
                     {
                         return LocalFile.Fail(ScanErrorCode.LimitExceeded);
                     }
@@ -88,8 +88,8 @@ public sealed class PdfScanner(IQrDecoder decoder) : IFileScanner
                             // a page with 8 would fit. Checking per page stops the scan before
                             // later pages are rendered; DetectionMapper checks the same limits
                             // again on the final list.
-                            if (pageResults.Count > 128 - detections.Count
-                                || pageResults.Any(item => item.Text.Length > 4096))
+                            if (pageResults.Count > ScanLimits.MaxHits - detections.Count
+                                || pageResults.Any(item => item.Text.Length > ScanLimits.MaxTextUtf16))
                             {
                                 return LocalFile.Fail(ScanErrorCode.LimitExceeded);
                             }

@@ -82,7 +82,7 @@ internal static class PixelBuffer
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
         // The product is computed in long so a large width × height cannot overflow int before the
         // comparison.
-        if ((long)width * height > 24_000_000L || Math.Max(width, height) > 8192)
+        if ((long)width * height > ScanLimits.MaxSourcePixels || Math.Max(width, height) > ScanLimits.MaxSourceEdge)
         {
             throw new ScanLimitException();
         }
@@ -98,13 +98,13 @@ internal static class PixelBuffer
         double longSide = Math.Max(width, height);
         // Example: 4000 × 3000 gives scale min(1, 3072/4000) = 0.768 and an estimate of 3072 ×
         // 2304 = 7,077,888 pixels, under the cap, so the result is 3072 × 2304.
-        double scale = Math.Min(requestedScale, 3072d / longSide);
+        double scale = Math.Min(requestedScale, ScanLimits.MaxWorkEdge / longSide);
         // Algebraically this equals width × height × scale²; for 6000 × 6000 the scale is 0.512
         // and the estimate 9,437,184, so the scale shrinks by about 0.9207, giving 2828 × 2828.
         double estimatedPixels = width / longSide * (height / longSide) * (longSide * scale) * (longSide * scale);
-        if (estimatedPixels > 8_000_000d)
+        if (estimatedPixels > ScanLimits.MaxWorkPixels)
         {
-            scale *= Math.Sqrt(8_000_000d / estimatedPixels);
+            scale *= Math.Sqrt(ScanLimits.MaxWorkPixels / estimatedPixels);
         }
 
         // Flooring keeps the area at or below the cap, and Math.Max guarantees at least one pixel
