@@ -8,7 +8,7 @@ using BellaVik.App.Actions;
 using BellaVik.App.Diagnostics;
 using BellaVik.App.Scanning;
 using BellaVik.Core;
-using SaveDialog = Microsoft.Win32.SaveFileDialog;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace BellaVik.App;
 
@@ -21,7 +21,7 @@ public partial class App : Application
         // Exporters get the chosen path, or null when the user cancels the save dialog.
         Func<string, string, string?> choosePath = (name, filter) => window!.Dispatcher.Invoke(() =>
         {
-            var dialog = new SaveDialog { FileName = name, Filter = filter };
+            var dialog = new SaveFileDialog { FileName = name, Filter = filter };
             return dialog.ShowDialog(window) == true ? dialog.FileName : null;
         });
         var executor = new WindowsActionExecutor(new ChromeLauncher(), new WifiConnector(), new ContactExporter(choosePath),

@@ -23,8 +23,7 @@ using BellaVik.App.Diagnostics;
 using BellaVik.App.Scanning;
 using BellaVik.Core;
 using Application = System.Windows.Application;
-using CodeScanner = BellaVik.App.Scanning.PdfScanner;
-using FileDialog = Microsoft.Win32.OpenFileDialog;
+using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
 using Window = System.Windows.Window;
@@ -119,7 +118,7 @@ public partial class MainWindow : Window
     /// </summary>
     public MainWindow()
         : this(new CameraSource(), new ImageScanner(new ZxingDecoder()),
-            new CodeScanner(new ZxingDecoder()), new ZxingDecoder(), new ScanSession(
+            new PdfScanner(new ZxingDecoder()), new ZxingDecoder(), new ScanSession(
                 new DenyDecision(), new InertExecutor()), TechnicalLog.CreateDefault()) { }
 
     /// <summary>
@@ -368,7 +367,7 @@ public partial class MainWindow : Window
     private async Task PickAsync(IFileScanner scanner, string filter, bool pdf)
     {
         if (closing || acting || busyFile || switching || selecting) return; selecting = true;
-        var dialog = new FileDialog { Filter = filter, CheckFileExists = true, Title = pdf ? "PDF zum Scannen auswählen" : "QR-Code-Bild auswählen" };
+        var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true, Title = pdf ? "PDF zum Scannen auswählen" : "QR-Code-Bild auswählen" };
         // Dialog errors are reported; finally clears selecting on every exit, including the return
         // inside catch.
         bool? opened; try { opened = dialog.ShowDialog(this); }

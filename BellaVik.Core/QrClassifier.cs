@@ -252,9 +252,9 @@ public static class QrClassifier
         if (StartsWithInsensitive(text, "SMSTO:"))
         {
             var rest = text[6..];
-            var number = rest.IndexOf(':');
-            rawNumber = number < 0 ? rest : rest[..number];
-            body = number < 0 ? null : rest[(number + 1)..];
+            var colon = rest.IndexOf(':');
+            rawNumber = colon < 0 ? rest : rest[..colon];
+            body = colon < 0 ? null : rest[(colon + 1)..];
         }
         else
         {
@@ -276,11 +276,11 @@ public static class QrClassifier
         }
         // Both forms meet here. For example, SMSTO:+49 (30) 12:Hi yields number +493012 and body
         // Hi.
-        if (!TryNormalizePhone(rawNumber, out var number2)) return Blocked("SMS ungültig", ActionBlockReason.Invalid);
+        if (!TryNormalizePhone(rawNumber, out var number)) return Blocked("SMS ungültig", ActionBlockReason.Invalid);
         // The outgoing URI is rebuilt from the normalised number, with the body percent-encoded.
-        var uri2 = body is null ? new Uri("sms:" + number2) : new Uri("sms:" + number2 + "?body=" + Uri.EscapeDataString(body));
+        var smsUri = body is null ? new Uri("sms:" + number) : new Uri("sms:" + number + "?body=" + Uri.EscapeDataString(body));
         // Unlike the mail preview, the SMS preview includes the body.
-        return new ActionPlan(ActionKind.Sms, new SmsActionData(number2, body, uri2), body is null ? number2 : number2 + " – " + body, ActionConfirmation.Required, ActionBlockReason.None);
+        return new ActionPlan(ActionKind.Sms, new SmsActionData(number, body, smsUri), body is null ? number : number + " – " + body, ActionConfirmation.Required, ActionBlockReason.None);
     }
 
     private static ActionPlan ClassifyPhone(string text)
@@ -388,7 +388,7 @@ public static class QrClassifier
     }
 
     /// <summary>
-    /// Shared by LooksSensitive and KeysOf; the comparer is case-insensitive, so Token and TOKEN
+    /// Shared by LooksSensitive and HasSecretKey; the comparer is case-insensitive, so Token and TOKEN
     /// match as well.
     /// </summary>
     private static readonly HashSet<string> SecretKeys = new(StringComparer.OrdinalIgnoreCase)
@@ -427,13 +427,13 @@ public static class QrClassifier
         return Regex.IsMatch(text, @"^[A-Za-z][A-Za-z0-9+.-]*:");
     }
 
-    private static bool ContainsSecret(Uri uri) => KeysOf(uri.Query) || KeysOf(uri.Fragment);
+    private static bool ContainsSecret(Uri uri) => HasSecretKey(uri.Query) || HasSecretKey(uri.Fragment);
 
     /// <summary>
     /// Splits a query or fragment on &amp;, decodes each key and looks it up in SecretKeys;
     /// ?a=1&amp;Token=2 returns true. Values are never inspected.
     /// </summary>
-    private static bool KeysOf(string part)
+    private static bool HasSecretKey(string part)
     {
         if (string.IsNullOrEmpty(part)) return false;
         foreach (var pair in part.TrimStart('?', '#').Split('&', StringSplitOptions.RemoveEmptyEntries))
@@ -561,8 +561,8 @@ public static class QrClassifier
         value = "";
         var colon = line.IndexOf(':');
         if (colon < 0) return false;
-        var properties = line[..colon].Split(';', 2)[0];
-        if (!properties.Equals(name, StringComparison.OrdinalIgnoreCase)) return false;
+        var property = line[..colon].Split(';', 2)[0];
+        if (!property.Equals(name, StringComparison.OrdinalIgnoreCase)) return false;
         value = UnescapeIcs(line[(colon + 1)..]);
         return true;
     }

@@ -252,18 +252,18 @@ public sealed class PixelFrame
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
-        // Despite its name, stride holds the pixel count. Limiting it to int.MaxValue / 4 keeps
-        // the byte length, at four bytes per pixel, within int range. Example: 1920 x 1080 gives
-        // 2,073,600 pixels and needs exactly 8,294,400 bytes.
-        var stride = (long)width * height;
-        if (stride > (long)(int.MaxValue / 4))
+        // Limiting the pixel count to int.MaxValue / 4 keeps the byte length, at four bytes per
+        // pixel, within int range. Example: 1920 x 1080 gives 2,073,600 pixels and needs exactly
+        // 8,294,400 bytes.
+        var pixelCount = (long)width * height;
+        if (pixelCount > int.MaxValue / 4)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(height),
                 "Die Framegröße überschreitet die Puffergrenze.");
         }
 
-        if (pixels.Length != stride * 4)
+        if (pixels.Length != pixelCount * 4)
         {
             throw new ArgumentException(
                 "BGRA32 benötigt genau vier Bytes je Pixel.",

@@ -43,8 +43,8 @@ internal static class WifiFields
     {
         fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         duplicate = false;
-        var current = new StringBuilder();
-        var reading = new StringBuilder();
+        var keyBuffer = new StringBuilder();
+        var valueBuffer = new StringBuilder();
         var readingValue = false;
         var escaped = false;
         for (var position = 0; position < payload.Length; position++)
@@ -52,7 +52,7 @@ internal static class WifiFields
             var character = payload[position];
             if (escaped)
             {
-                (readingValue ? reading : current).Append(character);
+                (readingValue ? valueBuffer : keyBuffer).Append(character);
                 escaped = false;
                 continue;
             }
@@ -73,36 +73,36 @@ internal static class WifiFields
 
             if (character == pairSeparator)
             {
-                if (current.Length is 0 && reading.Length is 0)
+                if (keyBuffer.Length is 0 && valueBuffer.Length is 0)
                 {
                     readingValue = false;
                     continue;
                 }
 
                 // A value without a key, as in ":x;", rejects the whole payload.
-                if (current.Length is 0)
+                if (keyBuffer.Length is 0)
                 {
                     return false;
                 }
 
-                var key = current.ToString();
-                if (!fields.TryAdd(key, reading.ToString()))
+                var key = keyBuffer.ToString();
+                if (!fields.TryAdd(key, valueBuffer.ToString()))
                 {
                     duplicate = true;
                 }
 
-                current.Clear();
-                reading.Clear();
+                keyBuffer.Clear();
+                valueBuffer.Clear();
                 readingValue = false;
                 continue;
             }
 
-            (readingValue ? reading : current).Append(character);
+            (readingValue ? valueBuffer : keyBuffer).Append(character);
         }
 
         // A final pair without a trailing separator is still stored, but only if its key is
         // non-empty; a lone trailing backslash is dropped.
-        if (current.Length > 0 && !fields.TryAdd(current.ToString(), reading.ToString()))
+        if (keyBuffer.Length > 0 && !fields.TryAdd(keyBuffer.ToString(), valueBuffer.ToString()))
         {
             duplicate = true;
         }

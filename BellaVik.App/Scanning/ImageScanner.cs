@@ -42,11 +42,9 @@ public sealed class ImageScanner(IQrDecoder decoder) : IFileScanner
                 {
                     try
                     {
-                        // This local decoder shadows the field only inside this try block; the
-                        // Decode call further down uses the IQrDecoder field.
-                        var decoder = await BitmapDecoder.CreateAsync(random).AsTask(token).ConfigureAwait(false);
-                        var sourceWidth = checked((int)decoder.PixelWidth);
-                        var sourceHeight = checked((int)decoder.PixelHeight);
+                        var bitmapDecoder = await BitmapDecoder.CreateAsync(random).AsTask(token).ConfigureAwait(false);
+                        var sourceWidth = checked((int)bitmapDecoder.PixelWidth);
+                        var sourceHeight = checked((int)bitmapDecoder.PixelHeight);
                         PixelBuffer.EnsureSourceDimensions(sourceWidth, sourceHeight);
                         // The size from FitToWorkLimit is applied by the codec through
                         // BitmapTransform, so scaling happens during decoding.
@@ -56,7 +54,7 @@ public sealed class ImageScanner(IQrDecoder decoder) : IFileScanner
                             ScaledWidth = (uint)width,
                             ScaledHeight = (uint)height,
                         };
-                        using var bitmap = await decoder.GetSoftwareBitmapAsync(
+                        using var bitmap = await bitmapDecoder.GetSoftwareBitmapAsync(
                             BitmapPixelFormat.Bgra8,
                             BitmapAlphaMode.Ignore,
                             transform,
