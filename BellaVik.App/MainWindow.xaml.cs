@@ -22,10 +22,8 @@ using System.Windows.Threading;
 using BellaVik.App.Diagnostics;
 using BellaVik.App.Scanning;
 using BellaVik.Core;
-using Application = System.Windows.Application;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using MessageBox = System.Windows.MessageBox;
-using Orientation = System.Windows.Controls.Orientation;
 using Window = System.Windows.Window;
 
 namespace BellaVik.App;
@@ -567,7 +565,7 @@ public partial class MainWindow : Window
         await Dispatcher.Yield(DispatcherPriority.Background);
         // A disposal failure is only logged; finally always disposes the token sources and
         // completes the close.
-        try { await ((IAsyncDisposable)camera).DisposeAsync(); }
+        try { await camera.DisposeAsync(); }
         catch { log.Write(LogModule.Camera, LogState.Release, LogOutcome.Failed, TimeSpan.Zero, LogErrorCode.None); }
         finally { sourceCts?.Dispose(); lifetime.Dispose(); released = true; Close(); }
     }

@@ -141,7 +141,7 @@ public sealed class ContactActionData : QrActionData
         // through AddressParts.
         AddressParts = addressParts is null
             ? null
-            : Array.AsReadOnly((string[])addressParts.ToArray());
+            : Array.AsReadOnly(addressParts.ToArray());
     }
 
     public string FullName { get; }

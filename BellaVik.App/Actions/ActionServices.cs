@@ -140,7 +140,7 @@ public sealed class ChromeLauncher(
     [SupportedOSPlatform("windows")]
     private static string? LocateInstalledChrome()
     {
-        // Fixed roots/file name; the native shell app-path store is intentionally left out of MVP.
+        // Fixed roots/file name; the native shell app-path store is intentionally left out.
         foreach (Environment.SpecialFolder folder in new[]
         {
             Environment.SpecialFolder.ProgramFiles,
@@ -264,7 +264,7 @@ public sealed class TextClipboard(Func<string, bool>? setText = null)
         // Ask Windows 11 cloud-history/Suggested Actions to ignore this sensitive plain-text clipboard item.
         using MemoryStream exclusion = new(new byte[] { 0, 0, 0, 0 });
         data.SetData("ExcludeClipboardContentFromMonitorProcessing", exclusion, false);
-        // copy=true leaves text available after exit; MVP implements no generic automatic clear.
+        // copy=true leaves text available after exit; there is no generic automatic clear.
         System.Windows.Clipboard.SetDataObject(data, true);
         return true;
     }

@@ -49,7 +49,7 @@ public sealed class WifiConnector
             // result with the Timeout code.
             return wait.Wait(TimeSpan.FromSeconds(30)) switch { WlanWaitResult.Success => new(ActionStatus.Succeeded, ActionErrorCode.None), WlanWaitResult.Failed => new(ActionStatus.Failed, ActionErrorCode.TransferFailed), _ => new(ActionStatus.Failed, ActionErrorCode.Timeout) };
         }
-        finally { if (wait is IDisposable d) d.Dispose(); }
+        finally { wait.Dispose(); }
     }
     /// <summary>
     /// Builds the profile XML, with the profile name, SSID and key all taken from the QR data.

@@ -5,7 +5,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BellaVik.App.Actions;
 using BellaVik.Core;
 
 namespace BellaVik.App.Actions;
